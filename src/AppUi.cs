@@ -6,23 +6,10 @@
  */
 using System;
 using MelonLoader;
-using Il2CppInterop.Runtime.Injection;
-using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Product;
-using Il2CppScheduleOne.Property;
-using S1API.Entities;
 using S1API.Internal.Utils;
-using S1API.Map;
-using S1API.PhoneApp;
-using S1API.Quests;
-using S1API.Saveables;
-using S1API.Time;
 using S1API.UI;
 using UnityEngine;
 using UnityEngine.UI;
-using S1API.Utils;
 
 namespace Schedule2.Game
 {

@@ -9,25 +9,12 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using MelonLoader;
-using Il2CppInterop.Runtime.Injection;
-using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Product;
-using Il2CppScheduleOne.Property;
-using S1API.Entities;
 using S1API.Internal.Utils;
-using S1API.Map;
 using S1API.PhoneApp;
-using S1API.Quests;
-using S1API.Saveables;
-using S1API.Time;
 using S1API.UI;
 using UnityEngine;
 using UnityEngine.UI;
-using S1API.Utils;
-using UnityEngine.Events;
 
 namespace Schedule2.Game
 {
@@ -117,9 +104,9 @@ namespace Schedule2.Game
 
             // Gift indices 0 to 2 follow the order of Love.Gifts, which needs at least three
             // entries.
-            AppUi.Btn(root.transform, "Flowers $" + Love.Gifts[0].Price, 16, 60, 376, blue, () => Say(Love.Gift(Sel(), 0)));
-            AppUi.Btn(root.transform, "Chocolates $" + Love.Gifts[1].Price, 402, 60, 376, blue, () => Say(Love.Gift(Sel(), 1)));
-            AppUi.Btn(root.transform, "Necklace $" + Love.Gifts[2].Price, 788, 60, 378, blue, () => Say(Love.Gift(Sel(), 2)));
+            AppUi.Btn(root.transform, "Flowers $" + Love.Gifts[0].Cost, 16, 60, 376, blue, () => Say(Love.Gift(Sel(), 0)));
+            AppUi.Btn(root.transform, "Chocolates $" + Love.Gifts[1].Cost, 402, 60, 376, blue, () => Say(Love.Gift(Sel(), 1)));
+            AppUi.Btn(root.transform, "Necklace $" + Love.Gifts[2].Cost, 788, 60, 378, blue, () => Say(Love.Gift(Sel(), 2)));
 
             // Plan a date — two buttons, from whatever the place list has.
             var p0 = LoveHost.Places.Length > 0 ? LoveHost.Places[0] : null;
@@ -219,7 +206,7 @@ namespace Schedule2.Game
             // With no preference setting, the enum value 2 is used.
             var pick = (DatingPick)(Love.Pref != null ? (int)Love.Pref.Value : 2);
             sb.Append("<size=13><color=#9a9a9a>Looking for: ")
-              .Append(pick == DatingPick.Either ? "a girlfriend or boyfriend" : pick == DatingPick.Girl ? "a girlfriend" : "a boyfriend")
+              .Append(pick == DatingPick.Either ? "a girlfriend or boyfriend" : pick == DatingPick.Girls ? "a girlfriend" : "a boyfriend")
               .Append(" (Mods app > " + LoveHost.SettingsName + ")</color></size>\n\n");
 
             var list = List();

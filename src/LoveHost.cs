@@ -6,36 +6,7 @@
  */
 using System;
 using MelonLoader;
-using Il2CppInterop.Runtime.Injection;
-using Il2CppFishNet.Managing;
-using Il2CppInterop.Runtime;
-using Il2CppScheduleOne;
-using Il2CppScheduleOne.Audio;
-using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.Map;
-using Il2CppScheduleOne.NPCs;
-using Il2CppScheduleOne.NPCs.Behaviour;
-using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.ItemFramework;
-using Il2CppScheduleOne.Money;
-using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.ObjectScripts;
-using Il2CppScheduleOne.Product;
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.Property;
-using Il2CppScheduleOne.Quests;
-using S1API.Dialogue;
-using S1API.Entities;
-using S1API.Saveables;
-using S1API.PhoneApp;
-using S1API.Quests;
-using S1API.Internal.Utils;
-using S1API.Map;
-using S1API.UI;
-using UnityEngine.AI;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Schedule2.Game
 {
