@@ -109,7 +109,7 @@ namespace Example
                         Run(1f);
                         ShowApp();
                         return true;
-                    case "tap": Tap(rest); Run(1f); ShowApp(); return true;
+                    case "tap": Tap(rest); Run(1f); if (DateNight().IsOpen) ShowApp(); return true;
                     case "close": PutPhoneAway(); break;
                     case "texts": Person(rest).MSGConversation.EntryClicked(); return true;
                     case "reply": (MSGConversation.LastWithResponses ?? throw new InvalidOperationException("no replies on offer")).ChooseResponse(int.Parse(Arg(1))); break;

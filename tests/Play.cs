@@ -1,6 +1,7 @@
 // Test helper: a fresh game folder and host for each test, with what a typed line prints.
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Example;
 using Xunit;
 
@@ -34,6 +35,18 @@ namespace Schedule2.Game.Tests
             try { foreach (var l in lines) Host.Do(l); }
             finally { Console.SetOut(was); }
             return sw.ToString();
+        }
+
+        /// <summary>Meets Jennifer in person, then has the meter and day set so she says yes.</summary>
+        public static readonly string[] Dating = { "talk jennifer", "choose 0", "DevSet jennifer_rivera 60", "DevAskOut jennifer_rivera" };
+
+        /// <summary>Talks to a person and picks the talk choice with this label; the text of both.</summary>
+        public string Choose(string person, string label)
+        {
+            string menu = Do("talk " + person);
+            var m = Regex.Match(menu, @"choose (\d+): " + Regex.Escape(label));
+            Assert.True(m.Success, menu);
+            return menu + Do("choose " + m.Groups[1].Value);
         }
 
         public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
