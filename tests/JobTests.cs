@@ -104,7 +104,7 @@ namespace Schedule2.Game.Tests
             p.Choose("jennifer", "Eat dinner together");
             p.Do("wait 2");
             Assert.InRange(PlayerMovement.StaticMoveSpeedMultiplier, 1.149f, 1.151f);
-            shown = p.Do("time 2330", "wait 30", "DevSched");
+            shown = p.Do("go home", "time 2330", "wait 30", "DevSched");
             Assert.Contains("atHome=True", shown);
             Assert.Contains("visible=False", shown);
             shown = p.Do("sleep", "DevDist");
