@@ -98,7 +98,8 @@ namespace Schedule2.Game.Tests
         public void LivingTogetherDinnerBuffsThenWakesBeside()
         {
             using var p = new Play();
-            p.Do(Play.Dating.Append("DevMoveIn").ToArray());
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn");
             var shown = p.Do("go home", "time 1800", "go home");
             Assert.Contains("Jennifer says: \"Dinner's ready! Come eat.\"", shown);
             p.Choose("jennifer", "Eat dinner together");
@@ -138,7 +139,8 @@ namespace Schedule2.Game.Tests
         public void BreakUpByTalkMovesThePartnerOut()
         {
             using var p = new Play();
-            p.Do(Play.Dating.Append("DevMoveIn").ToArray());
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn");
             var shown = p.Choose("jennifer", "We need to talk... (break up)");
             Assert.Contains("You broke up with Jennifer.", shown);
             Assert.Equal((0, "", ""), (Love.D.Stage, Love.D.Partner, Love.D.Home));
@@ -162,7 +164,8 @@ namespace Schedule2.Game.Tests
         public void RaidAtHomeWhileAwayGetsACallAndThePartnerHides()
         {
             using var p = new Play();
-            p.Do(Play.Dating.Append("DevMoveIn").ToArray());
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn");
             var shown = p.Do("go needle", "raid");
             Assert.Contains("[notification] Incoming call: Jennifer", shown);
             Assert.Contains("[text] Jennifer: Babe, there are guys trying to break in at the Bungalow!", shown);
@@ -234,7 +237,8 @@ namespace Schedule2.Game.Tests
         public void SavedStateIsLoadedAfterARestart()
         {
             using var p = new Play();
-            p.Do(Play.Dating.Append("DevMoveIn").Append("DevFollow 1").ToArray());
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn", "DevFollow 1");
             var options = new JsonSerializerOptions { IncludeFields = true };
             string before = JsonSerializer.Serialize(Love.D, options);
             p.Do("quit");

@@ -89,7 +89,9 @@ namespace Schedule2.Game.Tests
         public void OthersFadeAfterFourDaysAndLivingTogetherGivesTwoDaysGrace()
         {
             using var p = new Play();
-            p.Do(new[] { "talk lily", "choose 0" }.Concat(Play.Dating).Append("DevMoveIn").ToArray());
+            p.Do("talk lily", "choose 0");
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn");
             int jen = Love.MeterOf(Jen), lily = Love.MeterOf("lily_turner");
             p.Do("sleep", "sleep", "sleep");
             Assert.Equal((jen, lily), (Love.MeterOf(Jen), Love.MeterOf("lily_turner")));
@@ -113,7 +115,8 @@ namespace Schedule2.Game.Tests
         public void DinnerLateAtNightSkipsPastMidnight()
         {
             using var p = new Play();
-            p.Do(Play.Dating.Concat(new[] { "DevMoveIn", "go home", "time 2250", "time 2330" }).ToArray());
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn", "go home", "time 2250", "time 2330");
             p.Choose("jennifer", "Eat dinner together");
             p.Do("wait 2");
             Assert.InRange(Love.Hhmm, 15, 30);
@@ -177,7 +180,6 @@ namespace Schedule2.Game.Tests
             Love.D.Meter[Jen] = 59;
             p.Do("arrest 1500");
             Assert.True(Player.Local.IsArrested);
-            Love.D.Meter[Jen] = 29;
             p.Do("DevMoveIn", "go home");
             Love.D.Meter[Jen] = 29;
             Assert.DoesNotContain("Someone's at the door!", p.Do("raid"));
