@@ -32,7 +32,7 @@ namespace Example
         public const float AfterLine = 6f;
 
         public const string Help = @"Commands (the mod's console commands are listed by 'commands'):
-  go <home|town|needle|diner|hospital|person|x z>   walk there
+  go <home|cottage|town|needle|diner|hospital|person|x z>   walk there
   talk <person>            walk up and talk; then: choose <n>
   key E                    press a key (E starts a date when the prompt shows)
   app                      open the phone on Date Night and show it; tap <button label>; close

@@ -462,8 +462,8 @@ namespace Il2CppScheduleOne
     }
 
     /// <summary>
-    /// Loads the Main scene: a town with six townspeople at their usual spots, the player, one
-    /// owned house with a bed, a door and bounds, the phone and the clock. Update is the game's
+    /// Loads the Main scene: a town with six townspeople at their usual spots, the player, two
+    /// owned houses with a bed, a door and bounds, the phone and the clock. Update is the game's
     /// own part of each frame.
     /// </summary>
     public static class World
@@ -472,7 +472,7 @@ namespace Il2CppScheduleOne
         {
             ["town"] = new Vector3(0, 0, -20), ["home"] = new Vector3(1, 0, -2),
             ["needle"] = new Vector3(120, 0, 60), ["diner"] = new Vector3(-90, 0, 50),
-            ["hospital"] = new Vector3(60, 0, -80),
+            ["hospital"] = new Vector3(60, 0, -80), ["cottage"] = new Vector3(51, 0, 28),
         };
 
         private static readonly (string id, string first, string last, Vector3 spot)[] Town =
@@ -533,9 +533,19 @@ namespace Il2CppScheduleOne
                 talk.AddComponent<DialogueController>();
             }
 
-            var house = new GameObject("Bungalow");
+            House("Bungalow", "bungalow", Vector3.zero);
+            House("Cottage", "cottage", new Vector3(50, 0, 30));
+
+            game.GetComponent<Persistence.SaveManager>().Load();
+        }
+
+        /// <summary>An owned house centred at the spot, with bounds, spawn points, a bed and a front door.</summary>
+        private static void House(string name, string code, Vector3 at)
+        {
+            var house = new GameObject(name);
+            house.transform.position = at;
             var prop = house.AddComponent<Property.Property>();
-            prop.PropertyName = "the Bungalow"; prop.PropertyCode = "bungalow";
+            prop.PropertyName = "the " + name; prop.PropertyCode = code;
             prop.BoundingBox = Child(house, "Bounds", Vector3.zero);
             var box = prop.BoundingBox.AddComponent<BoxCollider>();
             box.size = new Vector3(12, 4, 12); box.isTrigger = true;
@@ -545,15 +555,14 @@ namespace Il2CppScheduleOne
             Child(house, "Bed", new Vector3(4, 0, 4)).AddComponent<ObjectScripts.Bed>();
             Child(house, "FrontDoor", new Vector3(0, 0, -6)).AddComponent<Doors.DoorController>();
             Property.Property.OwnedProperties.Add(prop);
-
-            game.GetComponent<Persistence.SaveManager>().Load();
         }
 
+        // Places a child at pos from its parent.
         private static GameObject Child(GameObject parent, string name, Vector3 pos)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform);
-            go.transform.position = pos;
+            go.transform.position = parent.transform.position + pos;
             return go;
         }
 

@@ -248,12 +248,19 @@ namespace Schedule2.Game.Tests
         }
 
         [Fact]
-        public void DevHomePicksAnOwnedHomeWithABed()
+        public void DevHomeCyclesOwnedHomesWithABed()
         {
             using var p = new Play();
             var shown = p.Do("DevHome");
             Assert.Contains("Home: the Bungalow.", shown);
             Assert.Equal("bungalow", Love.D.HomePick);
+            p.Do(Play.Dating);
+            p.Do("DevMoveIn");
+            shown = p.Do("DevHome");
+            Assert.Equal("cottage", Love.D.Home);
+            Assert.Contains("[text] Jennifer: Okay! Moving my things to the Cottage.", shown);
+            p.Do("DevHome");
+            Assert.Equal("bungalow", Love.D.Home);
         }
     }
 }
