@@ -1008,7 +1008,10 @@ namespace Schedule2.Game
                 }
                 return;
             }
-            if (_hidden)
+            // After a raid call she stays hidden until the player is back within 60 m of the home.
+            bool hiding = false;
+            try { var pl = Player.Local; hiding = D.RaidDay == Day && pl != null && (pl.transform.position - pr.transform.position).sqrMagnitude >= 60f * 60f; } catch {}
+            if (_hidden && !hiding)
             {
                 try { n.SetVisible(true); } catch {}
                 _hidden = false;

@@ -1101,10 +1101,14 @@ namespace Schedule2.Game
             if (npc == null) return;
             int t = Hhmm;
             bool night = t >= 2300 || t < 700;
+            // After a raid call they stay hidden until the player is back within 60 units of the
+            // shared home, as OnRaid measures it.
+            bool hiding = false;
+            try { var pl = Player.Local; hiding = D.RaidDay == Day && pl != null && (pl.transform.position - home.transform.position).sqrMagnitude >= 60f * 60f; } catch { }
             // in the daytime they keep their own schedule
             if (t >= 700 && t < 1800)
             {
-                if (_hidden) { try { npc.SetVisible(true, false); } catch { } _hidden = false; }
+                if (_hidden && !hiding) { try { npc.SetVisible(true, false); } catch { } _hidden = false; }
                 try
                 {
                     foreach (var sm in npc.GetComponentsInChildren<NPCScheduleManager>(true))
@@ -1148,7 +1152,7 @@ namespace Schedule2.Game
                 }
                 return;
             }
-            if (_hidden) { try { npc.SetVisible(true, false); } catch { } _hidden = false; }
+            if (_hidden && !hiding) { try { npc.SetVisible(true, false); } catch { } _hidden = false; }
             // Cooks once per day from 18:00; CookDay then enables the dinner choice and EatDinner
             // for that day.
             if (t >= 1800 && D.CookDay != Day)
