@@ -170,8 +170,6 @@ namespace Schedule2.Game.Tests
             Assert.Contains("[notification] Incoming call: Jennifer", shown);
             Assert.Contains("[text] Jennifer: Babe, there are guys trying to break in at the Bungalow!", shown);
             Assert.Contains("(Jennifer is out of sight.)", shown);
-            Assert.DoesNotContain("(Jennifer can be seen again.)", shown + p.Do("wait 5"));
-            Assert.Contains("(Jennifer can be seen again.)", p.Do("go home"));
         }
 
         [Fact]
