@@ -59,7 +59,7 @@ namespace Schedule2.Game
         /// </summary>
         public static Button Btn(Transform parent, string label, float x, float y, float w, Color c, Action onClick)
         {
-            var pair = S2Ui.ButtonWithLabel("Btn_" + label, label, parent, c, w, 34);
+            var pair = UIFactory.ButtonWithLabel("Btn_" + label, label, parent, c, w, 34);
             var go = pair.go;
             var rt = go.GetComponent<RectTransform>();
             rt.anchorMax = rt.anchorMin = new Vector2(0, 0);

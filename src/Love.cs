@@ -24,6 +24,7 @@ using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI.Phone.Map;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using MelonLoader;
+using S1API.Internal.Utils;
 using S1API.Map;
 using UnityEngine;
 using UnityEngine.AI;
@@ -506,7 +507,7 @@ namespace Schedule2.Game
                 ChoiceText = text, Enabled = false, ShowWorldspaceDialogue = false,
                 onChoosen = new UnityEngine.Events.UnityEvent()
             };
-            S2Ui.AddFresh(() =>
+            EventHelper.AddListener(() =>
             {
                 // A failing action is logged and the talk is still closed afterward.
                 try { act(); } catch (Exception e) { LoveHost.Warn("Date Night: " + e.Message); }

@@ -66,7 +66,7 @@ namespace Schedule2.Game
             foreach (var p in Love.People)
             {
                 var person = p;
-                var pair = S2Ui.ButtonWithLabel("Who_" + p.Id, p.Name, root.transform, NameOff, 200, 30);
+                var pair = UIFactory.ButtonWithLabel("Who_" + p.Id, p.Name, root.transform, NameOff, 200, 30);
                 var go = pair.go;
                 var rt = go.GetComponent<RectTransform>();
                 rt.anchorMin = rt.anchorMax = new Vector2(0, 1);

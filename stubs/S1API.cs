@@ -67,6 +67,17 @@ namespace S1API.UI
             t.text = text; t.fontSize = fontSize; t.alignment = anchor; t.fontStyle = style;
             return t;
         }
+
+        /// <summary>A width by height button under parent with a tinted Image and a centred label filling it.</summary>
+        public static (GameObject go, Button button, Text label) ButtonWithLabel(string name, string label, Transform parent, Color bgColor, float width, float height)
+        {
+            var go = Make(name, parent);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(width, height);
+            go.AddComponent<Image>().color = bgColor;
+            var text = Text("Label", label, go.transform, 14, TextAnchor.MiddleCenter);
+            text.rectTransform.anchorMin = new Vector2(0, 0); text.rectTransform.anchorMax = new Vector2(1, 1);
+            return (go, go.AddComponent<Button>(), text);
+        }
     }
 }
 
