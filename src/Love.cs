@@ -30,7 +30,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using Money = S1API.Money.Money;
 using Time = UnityEngine.Time;
-using UUng = Il2CppScheduleOne.UI;
 
 namespace Schedule2.Game
 {
@@ -2068,7 +2067,7 @@ namespace Schedule2.Game
         {
             try
             {
-                Singleton<UUng.GameplayMenu>.Instance.Open();
+                Singleton<Il2CppScheduleOne.UI.GameplayMenu>.Instance.Open();
                 LoveApp.Instance?.OpenApp();
                 return "phone open";
             }
@@ -2082,7 +2081,7 @@ namespace Schedule2.Game
         {
             try
             {
-                Singleton<UUng.GameplayMenu>.Instance.Open();
+                Singleton<Il2CppScheduleOne.UI.GameplayMenu>.Instance.Open();
                 PlayerSingleton<MessagesApp>.Instance.SetOpen(true);
                 var conv = Native(id)?.MSGConversation;
                 if (conv != null)
@@ -2102,7 +2101,7 @@ namespace Schedule2.Game
             try
             {
                 LoveApp.Instance?.CloseApp();
-                Singleton<UUng.GameplayMenu>.Instance.Close();
+                Singleton<Il2CppScheduleOne.UI.GameplayMenu>.Instance.Close();
                 return "phone closed";
             }
             catch (Exception e) { return e.Message; }
