@@ -203,8 +203,8 @@ namespace Schedule2.Game
             var d = Love.D;
             var sb = new System.Text.StringBuilder();
 
-            // With no preference setting, the enum value 2 is used.
-            var pick = (DatingPick)(Love.Pref != null ? (int)Love.Pref.Value : 2);
+            // With no preference setting, Either is used.
+            var pick = Love.Pref != null ? Love.Pref.Value : DatingPick.Either;
             sb.Append("<size=13><color=#9a9a9a>Looking for: ")
               .Append(pick == DatingPick.Either ? "a girlfriend or boyfriend" : pick == DatingPick.Girls ? "a girlfriend" : "a boyfriend")
               .Append(" (Mods app > " + LoveHost.SettingsName + ")</color></size>\n\n");

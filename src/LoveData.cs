@@ -9,7 +9,7 @@ using System.Collections.Generic;
 namespace Schedule2.Game
 {
     /// <summary>
-    /// Who the player wants to date; the cast in LoveApp relies on Either being 2.
+    /// Who the player wants to date.
     /// </summary>
     internal enum DatingPick { Girls = 0, Guys = 1, Either = 2 }
 
