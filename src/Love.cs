@@ -1956,7 +1956,7 @@ namespace Schedule2.Game
         internal static string DevSet(string id, string meter)
         {
             D.Meter[id] = UnityEngine.Mathf.Clamp(int.Parse(meter), 0, 100);
-            D.Talked[id] = Day; D.MetOn[id] = Day - 3;
+            D.Talked[id] = Day; D.MetOn[id] = Day - DaysBeforeAskOut;
             return DevState();
         }
 

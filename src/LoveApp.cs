@@ -262,7 +262,7 @@ namespace Schedule2.Game
                 else if (Love.CanMoveIn(person.Id))
                     sb.Append($"{person.First} is ready to move in with you.\n");
                 else
-                    sb.Append($"<color=#9a9a9a>Moving in: after day {Love.MoveInDay}, 3 date nights ({d.Dates} so far) and a meter of 75.</color>\n");
+                    sb.Append($"<color=#9a9a9a>Moving in: after day {Love.MoveInDay}, {Love.DatesBeforeMoveIn} date nights ({d.Dates} so far) and a meter of 75.</color>\n");
 
                 // A DateState above 0 means a date is booked; a DateDay equal to today reads
                 // "tonight", otherwise "tomorrow", and state 2 adds that the partner is already
