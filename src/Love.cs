@@ -528,7 +528,6 @@ namespace Schedule2.Game
             {
                 try
                 {
-                    Find(c.Id);
                     bool eligible = names.Contains(c.Id);
                     bool isMine = D.Partner == c.Id && D.Stage > 0;
                     // True when the player is dating someone other than this person, which hides
@@ -829,9 +828,8 @@ namespace Schedule2.Game
         {
             var n = _held; _held = null;
             if (n == null) return;
-            bool home = D.Stage == 2 && HomeSpot(out var homePos);
+            bool resume = D.Stage == 2 && HomeSpot(out _);
             HomeSpot(out Vector3 reHome);
-            bool resume = home;
             // The agent must stand on ground before being turned back on, so it is first put at
             // the home spot or at the place's Ground, if it reports one.
             if (_pausedAgent)
