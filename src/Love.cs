@@ -1783,11 +1783,11 @@ namespace Schedule2.Game
             if (Fade.On) return;
             if (D.DateState == 2 && _held != null)
             {
-                var pl2 = Place(D.DatePlace);
+                var place = Place(D.DatePlace);
                 float near = 3f;
                 if ((pl.transform.position - _held.transform.position).sqrMagnitude < near * near)
                 {
-                    _hint = "[E] " + (pl2 != null ? pl2.Prompt : "Start the date") + " with " + p.First + (pl2 != null && pl2.Cost > 0 ? " ($" + pl2.Cost + ")" : "");
+                    _hint = "[E] " + (place != null ? place.Prompt : "Start the date") + " with " + p.First + (place != null && place.Cost > 0 ? " ($" + place.Cost + ")" : "");
                     if (LoveHost.KeyDown(KeyCode.E)) StartDate();
                 }
             }
@@ -1877,14 +1877,14 @@ namespace Schedule2.Game
             if (DidToday(p.Id)) return "You already did something with " + p.First + " today. Try again tomorrow.";
             D.Texted[p.Id] = Day;
             D.Acted[p.Id] = Day;
-            string o = Openers[0][UnityEngine.Random.Range(0, 3)];
+            string opener = Openers[0][UnityEngine.Random.Range(0, 3)];
             var sweet = new[] { "Honestly? Just thinking about you.", "Better now that you texted.", "Wishing I was with you." };
             var funny = new[] { "Teaching my plants to talk. Slow progress.", "Losing an argument with a vending machine.", "Running from my responsibilities. You?" };
             var dare = new[] { "Planning where I'm taking you this weekend.", "Waiting for you to admit you like me.", "Come find out." };
             // One reply per style in the order sweet, funny, confident, so each reply's index
             // matches Person.Style.
             var replies = new[] { Resp(p, sweet[UnityEngine.Random.Range(0, 3)], 0), Resp(p, funny[UnityEngine.Random.Range(0, 3)], 1), Resp(p, dare[UnityEngine.Random.Range(0, 3)], 2) };
-            Text(p.Id, o, replies, 1.5f);
+            Text(p.Id, opener, replies, 1.5f);
             return p.First + " texted you back. Open Messages to reply.";
         }
 
