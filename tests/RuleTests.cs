@@ -1,10 +1,10 @@
-// The rules the jobs rest on, related cases grouped, each played in the stand-in world.
+// The rules the features rest on, related cases grouped, each played in the stand-in world.
 using System.Linq;
 using System.Reflection;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerScripts;
 using Xunit;
-using static Schedule2.Game.Tests.JobTests;
+using static Schedule2.Game.Tests.FeatureTests;
 
 namespace Schedule2.Game.Tests
 {

@@ -1,4 +1,4 @@
-// One test a job (../shared/PLAN.md "Jobs"), each played from typed lines through the example host.
+// One test for each feature of the mod, each played from typed lines through the example host.
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Schedule2.Game.Tests
 {
-    public class JobTests
+    public class FeatureTests
     {
         internal static float Cash => NetworkSingleton<MoneyManager>.Instance.cashBalance;
 
