@@ -60,8 +60,7 @@ namespace Schedule2.Game
         public static Button Btn(Transform parent, string label, float x, float y, float w, Color c, Action onClick)
         {
             var pair = UIFactory.ButtonWithLabel("Btn_" + label, label, parent, c, w, 34);
-            var go = pair.go;
-            var rt = go.GetComponent<RectTransform>();
+            var rt = pair.go.GetComponent<RectTransform>();
             rt.anchorMax = rt.anchorMin = new Vector2(0, 0);
             rt.pivot = new Vector2(0, 0);
             rt.anchoredPosition = new Vector2(x, y);
