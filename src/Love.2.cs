@@ -701,6 +701,7 @@ namespace Schedule2.Game
             // Release later asks this place's Ground delegate where to set her down.
             _heldAt = D.DatePlace;
             Hold(n, spot, rot);
+            _hidden = false;                              // Hold shows her, so HomeTick may hide her again at night
             D.DateState = 2;                              // waiting
             LoveHost.Log($"Date Night: {p.First} is waiting at {pl.Where}, standing clear at {spot:F2}.");
             Text(p.Id, pl.Arrived, delay: 2f);

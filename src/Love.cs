@@ -779,6 +779,8 @@ namespace Schedule2.Game
             D.Follow = false;
             _heldAt = D.DatePlace;
             Hold(npc, far, rot);
+            // Hold shows the partner, so HomeTick's night step may hide them again.
+            _hidden = false;
             // State 2 means waiting at the place; HintUpdate then offers the E key near the held
             // NPC.
             D.DateState = 2;

@@ -165,11 +165,14 @@ namespace Schedule2.Game.Tests
         {
             using var p = new Play();
             p.Do(Play.Dating);
-            p.Do("DevMoveIn");
+            p.Do("DevMoveIn", "talk jennifer", "choose 2");
             var shown = p.Do("go needle", "raid");
             Assert.Contains("[notification] Incoming call: Jennifer", shown);
             Assert.Contains("[text] Jennifer: Babe, there are guys trying to break in at the Bungalow!", shown);
             Assert.Contains("(Jennifer is out of sight.)", shown);
+            // The date shows her again, and she still goes to bed out of sight that night.
+            Assert.Contains("(Jennifer can be seen again.)", p.Do("time 1930", "wait 5"));
+            Assert.Contains("(Jennifer is out of sight.)", p.Do("time 2310", "go home", "wait 30"));
         }
 
         [Fact]
